@@ -1,4 +1,5 @@
 using System;
+using Windows.Devices.Power;
 using Windows.Gaming.Input;
 
 namespace ColdPulse.Core.Input

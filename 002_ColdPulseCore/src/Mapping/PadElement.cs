@@ -8,19 +8,19 @@ namespace ColdPulse.Core.Mapping;
 public enum PadElement
 {
     /// <summary>A face button.</summary>
-    A, B, X, Y,
+    ButtonA, ButtonB, ButtonX, ButtonY,
     /// <summary>Bumpers.</summary>
-    LB, RB,
+    LeftShoulder, RightShoulder,
     /// <summary>Analog triggers.</summary>
-    LT, RT,
+    LeftTrigger, RightTrigger,
     /// <summary>Center buttons.</summary>
     Start, Back, Guide,
     /// <summary>Stick clicks.</summary>
-    LS, RS,
+    LeftStickClick, RightStickClick,
     /// <summary>D-pad directions.</summary>
     DpadUp, DpadDown, DpadLeft, DpadRight,
     /// <summary>Left stick, one direction per side.</summary>
-    LSUp, LSDown, LSLeft, LSRight,
+    LeftStickDirectionUp, LeftStickDirectionDown, LeftStickDirectionLeft, LeftStickDirectionRight,
     /// <summary>Right stick, one direction per side.</summary>
-    RSUp, RSDown, RSLeft, RSRight,
+    RightStickDirectionUp, RightStickDirectionDown, RightStickDirectionLeft, RightStickDirectionRight,
 }
