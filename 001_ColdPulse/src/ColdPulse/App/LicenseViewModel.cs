@@ -79,7 +79,7 @@ public sealed class LicenseViewModel : INotifyPropertyChanged
     public string TypeText => S.Status switch
     {
         LicenseStatus.Licensed => S.ExpiresUtc is null ? Loc.T("Lic_Lifetime") : Loc.T("Lic_Licence"),
-        LicenseStatus.Trial or LicenseStatus.TrialExpired => Loc.T("Lic_Trial"),
+        LicenseStatus.Trial or LicenseStatus.TrialEnded => Loc.T("Lic_Trial"),
         _ => S.LicenceId > 0 ? Loc.T("Lic_Licence") : "—",
     };
 
@@ -97,7 +97,7 @@ public sealed class LicenseViewModel : INotifyPropertyChanged
             if (S.Status is LicenseStatus.Licensed)
                 return S.ExpiresUtc is DateTime t ? Loc.Date(t.ToLocalTime(), false) : Loc.T("Lic_Never");
 
-            if (S.Status is LicenseStatus.Trial or LicenseStatus.TrialExpired
+            if (S.Status is LicenseStatus.Trial or LicenseStatus.TrialEnded
                 && S.TrialEndsUtc is DateTime e)
                 return Loc.Date(e.ToLocalTime(), true) + (S.Status == LicenseStatus.Trial
                     ? Loc.F("Lic_DaysLeft", Loc.Days(S.TrialDaysLeft))

@@ -45,7 +45,7 @@ public static class Loc
     /// <summary>
     /// An unknown key returns the key itself, so a missing entry shows its name instead of failing.
     /// </summary>
-    public static string T(string key) => Strings.All.TryGetValue(key, out var v) ? (IsArabic ? v.ar : v.en) : key;
+    public static string T(string key) => Strings.All.TryGetValue(key, out var v) ? (IsArabic ? v.Ar : v.En) : key;
 
     /// <summary>
     /// The format text comes from the active language, so the placeholders in both translations
