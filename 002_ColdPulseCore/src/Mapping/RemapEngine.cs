@@ -56,8 +56,9 @@ public sealed class RemapEngine
                 else if (_keys.TryGetValue(e, out var key)) { if (on) _want.Add(key); }
                 else if (!on) Clear(ref o, e);
             }
-            foreach (var key in _held.ToArray())
-                if (!_want.Contains(key)) { SendKey(key, up: true); _held.Remove(key); }
+            foreach (var key in _held)
+                if (!_want.Contains(key)) SendKey(key, up: true);
+            _held.IntersectWith(_want);
             foreach (var key in _want)
                 if (_held.Add(key)) SendKey(key, up: false);
         }
