@@ -85,8 +85,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
     private void OnLanguageChanged()
     {
         License.RefreshLanguage();
-        About.RefreshLanguage();
-        RecheckDrivers();
+        RecheckDrivers();   // refreshes About too
         Status = Loc.T("St_LangChanged");
         OnChanged(nameof(SelectedLanguage));
     }
@@ -120,8 +119,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
         {
             if (!on)
             {
-                c.Session?.Dispose();
-                c.Session = null;
+                c.StopSession();
                 _cloak.UnhideByVidPid(c.Source.Vid, c.Source.Pid);
                 Status = Loc.F("St_RemapOff", PlayerOf(c), c.Name);
                 return true;
@@ -140,8 +138,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
         }
         catch (Exception ex)
         {
-            c.Session?.Dispose();
-            c.Session = null;
+            c.StopSession();
             Status = Loc.F("St_RemapFailed", ex.Message);
             return false;
         }
@@ -164,7 +161,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
     {
         _batteryTimer.Stop();
         Loc.Changed -= OnLanguageChanged;
-        foreach (var c in Controllers) { c.Session?.Dispose(); c.Session = null; }
+        foreach (var c in Controllers) c.StopSession();
         try { _cloak.RestoreAll(); } catch { }
         _manager.Dispose();
         _client?.Dispose();
@@ -174,7 +171,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
     public ControllerViewModel? SelectedController
     {
         get => _selected;
-        set { _selected = value; OnChanged(); OnChanged(nameof(SelectedButtonHasAnything)); LoadEditor(); }
+        set { _selected = value; OnChanged(); LoadEditor(); }
     }
 
     public PadElement? SelectedSource => _selectedSource;
@@ -183,7 +180,6 @@ public sealed class MainViewModel : INotifyPropertyChanged
     {
         _selectedSource = e;
         OnChanged(nameof(SelectedSource));
-        OnChanged(nameof(SelectedButtonHasAnything));
         LoadEditor();
     }
 
@@ -309,6 +305,12 @@ public sealed class ControllerViewModel : INotifyPropertyChanged
     }
 
     internal void PushProfile() => Session?.SetProfile(Profile);
+
+    internal void StopSession()
+    {
+        Session?.Dispose();
+        Session = null;
+    }
 
     internal void RefreshBattery() => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(BatteryText)));
 
