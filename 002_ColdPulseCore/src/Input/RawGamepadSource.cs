@@ -86,10 +86,10 @@ namespace ColdPulse.Core.Input
 
         private bool Btn(int i) => i < _buttons.Length && _buttons[i];
         /// <summary>
-        /// A missing axis reads 0.5 so that sticks stay centred. A missing trigger also gets 0.5,
-        /// which gives a half press of 127.
+        /// A missing axis reads 0.5 so that sticks stay centred; triggers pass 0 so a missing
+        /// trigger reads released.
         /// </summary>
-        private double Axis(int i) => i < _axes.Length ? _axes[i] : 0.5;
+        private double Axis(int i, double missing = 0.5) => i < _axes.Length ? _axes[i] : missing;
 
         private (bool u, bool d, bool l, bool r) Dpad()
         {
@@ -120,7 +120,7 @@ namespace ColdPulse.Core.Input
                 DpadUp = u, DpadDown = d, DpadLeft = l, DpadRight = r,
                 LeftStickX = Stick(Axis(0)), LeftStickY = StickInv(Axis(1)),
                 RightStickX = Stick(Axis(2)), RightStickY = StickInv(Axis(5)),
-                LeftTrigger = Trigger(Axis(3)), RightTrigger = Trigger(Axis(4)),
+                LeftTrigger = Trigger(Axis(3, 0)), RightTrigger = Trigger(Axis(4, 0)),
             };
         }
 
@@ -140,7 +140,7 @@ namespace ColdPulse.Core.Input
                 DpadUp = u, DpadDown = d, DpadLeft = l, DpadRight = r,
                 LeftStickX = Stick(Axis(0)), LeftStickY = StickInv(Axis(1)),
                 RightStickX = Stick(Axis(2)), RightStickY = StickInv(Axis(3)),
-                LeftTrigger = Trigger(Axis(4)), RightTrigger = Trigger(Axis(5)),
+                LeftTrigger = Trigger(Axis(4, 0)), RightTrigger = Trigger(Axis(5, 0)),
             };
         }
     }
