@@ -49,19 +49,20 @@ public sealed class PassthroughEngine : IDisposable
             ? new VirtualDualShock4(_client)
             : new VirtualXbox360(_client);
         _virtual.Connect();
-        // Retried after Connect; the new virtual pad may itself take an XInput slot and be picked
-        // here.
-        if (slot < 0) slot = FindFirstConnectedSlot();
+        // Retried after Connect; virtual X360 slots are skipped then, since the new virtual pad may
+        // itself take one and would feed its own output back in.
+        if (slot < 0) slot = FindFirstConnectedSlot(skipVirtualX360: true);
         SourceSlot = slot;
         _source = slot >= 0 ? new XInputReader((uint)slot) : null;
         _cts = new CancellationTokenSource();
         _loop = Task.Run(() => RunLoop(_cts.Token));
     }
 
-    private static int FindFirstConnectedSlot()
+    private static int FindFirstConnectedSlot(bool skipVirtualX360 = false)
     {
         for (var i = 0u; i < 4; i++)
-            if (new XInputReader(i).IsConnected()) return (int)i;
+            if (new XInputReader(i).IsConnected() && !(skipVirtualX360
+                && XInputCaps.TryGetVidPid(i, out var vid, out var pid) && XInputCaps.IsVirtualX360(vid, pid))) return (int)i;
         return -1;
     }
 
