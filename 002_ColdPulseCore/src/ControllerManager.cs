@@ -66,18 +66,19 @@ public sealed class ControllerManager : IDisposable
         for (uint slot = 0; slot < 4; slot++)
         {
             var present = new XInputReader(slot).IsConnected();
-            if (present)
+            ushort vid = 0, pid = 0;
+            lock (_lock)
             {
-                if (!_slotId.ContainsKey(slot))
+                if (present)
                 {
-                    // Return value ignored: on failure the out values are what the call leaves,
-                    // and that pair is cached until the slot goes absent.
-                    XInputCaps.TryGetVidPid(slot, out var vv, out var vp);
-                    _slotId[slot] = (vv, vp);
+                    // Cached only when the lookup succeeds, so a failed lookup is tried again on
+                    // the next poll instead of keeping 0:0 until the slot goes absent.
+                    if (!_slotId.ContainsKey(slot) && XInputCaps.TryGetVidPid(slot, out var vv, out var vp))
+                        _slotId[slot] = (vv, vp);
                 }
+                else _slotId.Remove(slot);
+                if (_slotId.TryGetValue(slot, out var id)) (vid, pid) = id;
             }
-            else _slotId.Remove(slot);
-            var (vid, pid) = _slotId.TryGetValue(slot, out var id) ? id : ((ushort)0, (ushort)0);
 
             // Hide ColdPulse's own XInput virtual pads. Only OWNED slots — our own virtual pads
             // (CFT-3b); any other virtual X360 stays visible as a normal selectable source. (F-6)
