@@ -199,7 +199,8 @@ public sealed class ControllerManager : IDisposable
     {
         lock (_lock)
         {
-            _hid.Remove(hs);
+            // A session that ReconcileOwnDs4 dropped was reported removed there.
+            if (!_hid.Remove(hs)) return;
             // Every raw controller mapped to this session is dropped so a later OnRawRemoved does
             // not raise Removed a second time.
             foreach (var k in _raws.Where(kv => kv.Value == hs).Select(kv => kv.Key).ToList()) _raws.Remove(k);
@@ -221,12 +222,15 @@ public sealed class ControllerManager : IDisposable
                 var vd = kv.Key.NonRoamableId;
                 if (vd != null && RemapSession.OwnedVirtualDs4Ids.Contains(vd))
                 {
+                    // A full-HID session is dropped from the list too and closed below, so it
+                    // neither stays open nor raises Removed again when it disconnects.
+                    if (kv.Value is HidPlayStationSource hs) _hid.Remove(hs);
                     (stale ??= new()).Add(kv.Value);
                     _raws.Remove(kv.Key);
                 }
             }
         }
-        if (stale != null) foreach (var p in stale) Removed?.Invoke(p);
+        if (stale != null) foreach (var p in stale) { Removed?.Invoke(p); (p as HidPlayStationSource)?.Dispose(); }
     }
 
     private void OnRawRemoved(object? sender, RawGameController r)
