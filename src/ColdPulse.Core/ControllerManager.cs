@@ -6,7 +6,7 @@ using Windows.Gaming.Input;
 namespace ColdPulse.Core;
 
 /// <summary>
-/// Presence monitor (refactor SPEC FR-6 / CFT-1, FR-7). XInput has no connect events, so a lightweight
+/// Presence monitor. XInput has no connect events, so a lightweight
 /// 1 s poll watches it for slot appear/disappear; WGI's gamepad collection does support events. Both
 /// feed the session page's "All" playing-device list through the common IGamepadSource representation.
 /// Events fire on arbitrary threads; consumers marshal to the UI thread.
@@ -31,7 +31,7 @@ public sealed class ControllerManager : IDisposable
     /// RemoveAfterMisses, so with the 1 s poll a pad disappears after about 2 s.
     /// </summary>
     private readonly int[] _slotMiss = new int[4];                 // consecutive absent polls while present
-    private const int RemoveAfterMisses = 2;                       // debounce brief attach/enum gaps (F-4)
+    private const int RemoveAfterMisses = 2;                       // debounce brief attach/enum gaps
     private readonly object _lock = new();
 
     public event Action<IGamepadSource>? Added;
@@ -57,7 +57,7 @@ public sealed class ControllerManager : IDisposable
         foreach (var r in RawGameController.RawGameControllers) OnRawAdded(null!, r);
     }
 
-    // ColdPulse's own virtual pads (ViGEm defaults) — never real hardware (CFT-3b, FR-6).
+    // ColdPulse's own virtual pads (ViGEm defaults) — never real hardware.
     private static bool IsVirtual(ushort vid, ushort pid) =>
         (vid == 0x045E && pid == 0x028E) || (vid == 0x054C && pid == 0x05C4);
 
@@ -81,7 +81,7 @@ public sealed class ControllerManager : IDisposable
             }
 
             // Hide ColdPulse's own XInput virtual pads. Only OWNED slots — our own virtual pads
-            // (CFT-3b); any other virtual X360 stays visible as a normal selectable source. (F-6)
+            // — any other virtual X360 stays visible as a normal selectable source.
             bool ownDrain = present && RemapSession.OwnedVirtualSlots.Contains(slot);
             // An owned slot counts as absent, so a session that starts owning an already-listed
             // slot makes it go through the miss debounce and get removed.
@@ -95,7 +95,7 @@ public sealed class ControllerManager : IDisposable
                     _slotMiss[slot] = 0;
                     if (!_xinput.ContainsKey(slot))
                     {
-                        var src = new XInputGamepadSource(slot, TryName(vid, pid), vid, pid);  // authoritative name + identity (F-3)
+                        var src = new XInputGamepadSource(slot, TryName(vid, pid), vid, pid);  // authoritative name + identity
                         _xinput[slot] = src;
                         added = src;
                     }
@@ -103,7 +103,7 @@ public sealed class ControllerManager : IDisposable
                 else if (_xinput.ContainsKey(slot))
                 {
                     // debounce a brief attach/enumeration gap so the source-pad count doesn't
-                    // transiently drop (FR-B / F-4)
+                    // transiently drop
                     if (++_slotMiss[slot] >= RemoveAfterMisses
                         && _xinput.Remove(slot, out var s))
                         removed = s;
@@ -114,11 +114,11 @@ public sealed class ControllerManager : IDisposable
             if (added != null) Added?.Invoke(added);
             if (removed != null) Removed?.Invoke(removed);
         }
-        // FR-3: a Sony raw id owned by a virtual DS4 may transiently appear; self-heal within one poll.
+        // A Sony raw id owned by a virtual DS4 may transiently appear; self-heal within one poll.
         ReconcileOwnDs4();
     }
 
-    // VID/PID → a display name from a present RawGameController, else null (F-3).
+    // VID/PID → a display name from a present RawGameController, else null.
     private static string? TryName(ushort vid, ushort pid)
     {
         // Enumeration may throw while devices change; a missing name is treated as no name.
@@ -140,14 +140,14 @@ public sealed class ControllerManager : IDisposable
             // The same controller object can arrive twice (startup enumeration plus the Added
             // event); the second arrival is ignored.
             if (_raws.ContainsKey(r)) return;                                 // keyed by identity
-            // FR-6 identity policy: only Sony sources are enumerated here (owned-virtual excluded);
+            // Identity policy: only Sony sources are enumerated here (owned-virtual excluded);
             // Xbox pads come from the XInput poll.
             if (r.HardwareVendorId != 0x054C) return;
             var vd = r.NonRoamableId;
             if (vd != null && RemapSession.OwnedVirtualDs4Ids.Contains(vd)) return;
             // Controllers with fewer than 4 buttons are not offered as pads.
             if (r.ButtonCount < 4) return;
-            // FR-H: reuse a live full-HID PlayStation session for this id, else open one or fall back to WGI.
+            // Reuse a live full-HID PlayStation session for this id, else open one or fall back to WGI.
             var hs = _hid.FirstOrDefault(h => h.Id == r.NonRoamableId && h.IsAlive);
             // Maps this raw controller onto the existing session without raising Added again,
             // since that source is already listed.
@@ -192,7 +192,7 @@ public sealed class ControllerManager : IDisposable
         // Gamepad.FromGameController returns null or throws for controllers WGI cannot treat as a
         // gamepad; the raw reader is used then.
         return g != null ? new WgiGamepadSource(g, RawGamepadSource.SonyName(r))
-                         : new RawGamepadSource(r);  // stable GetCurrentReading fallback (FR-H)
+                         : new RawGamepadSource(r);  // stable GetCurrentReading fallback
     }
 
     private void OnHidDisconnected(HidPlayStationSource hs)
@@ -210,7 +210,7 @@ public sealed class ControllerManager : IDisposable
         hs.Dispose();
     }
 
-    // FR-3: remove present Sony sources whose id is now owned by one of our virtual DS4 pads.
+    // Removes present Sony sources whose id is now owned by one of our virtual DS4 pads.
     private void ReconcileOwnDs4()
     {
         List<IGamepadSource>? stale = null;
@@ -241,7 +241,7 @@ public sealed class ControllerManager : IDisposable
             if (!_raws.Remove(r, out removed)) return;                       // keyed by identity
             // A live HID session keeps its source listed when its raw controller goes away;
             // removal then comes only from OnHidDisconnected.
-            if (removed is HidPlayStationSource hs && hs.IsAlive) return;    // FR-3 transient reconcile
+            if (removed is HidPlayStationSource hs && hs.IsAlive) return;    // transient reconcile
         }
         Removed?.Invoke(removed);
     }

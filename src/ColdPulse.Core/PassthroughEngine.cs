@@ -7,9 +7,9 @@ using Nefarius.ViGEm.Client;
 namespace ColdPulse.Core;
 
 /// <summary>
-/// Test-window driver (D-4): watches XInput slots, attaches to the first connected pad,
+/// Test-window driver: watches XInput slots, attaches to the first connected pad,
 /// runs a ~1 ms poll+feed loop on a background task (not on any UI thread).
-/// The loop applies the active mapping profile via <see cref="RemapEngine"/> (mapping-refactor R1)
+/// The loop applies the active mapping profile via <see cref="RemapEngine"/>
 /// and feeds an Xbox 360 pad (default), or a Sony DualShock 4 when that option is selected.
 /// </summary>
 public sealed class PassthroughEngine : IDisposable
@@ -103,7 +103,7 @@ public sealed class PassthroughEngine : IDisposable
     public void Dispose() => Stop();
 }
 
-/// <summary>One RUN-block pad session (CFT-1): owns a virtual pad fed from one source by its own
+/// <summary>One pad's remap session: owns a virtual pad fed from one source by its own
 /// 1 ms worker; the ViGEm client is shared across sessions.</summary>
 public sealed class RemapSession : IDisposable
 {
@@ -111,16 +111,16 @@ public sealed class RemapSession : IDisposable
     /// <summary>
     /// Owned by the caller and never disposed here.
     /// </summary>
-    private readonly ViGEmClient _client;          // shared across all concurrent RUN sessions
+    private readonly ViGEmClient _client;          // shared across all concurrent sessions
     private IVirtualPad? _virtual;
     private CancellationTokenSource? _cts;
-    private Task? _loop;   // each RUN-block pad session owns its own worker so sources stay independent
+    private Task? _loop;   // each pad's session owns its own worker so sources stay independent
     private volatile RemapEngine _remap = new(new MappingProfile());
-    /// <summary>Concrete XInput slots owned/created by ColdPulse-owned virtual X360 RUN pads, used by
+    /// <summary>Concrete XInput slots owned/created by ColdPulse-owned virtual X360 pads, used by
     /// ControllerManager to keep those pads internal.</summary>
     public static readonly HashSet<uint> OwnedVirtualSlots = new();
-    /// <summary>Concrete Sony DS4 RawGameController ids owned by ColdPulse-owned virtual DS4 RUN pads,
-    /// used solely to hide that synthetic source from the playing-device list. (F-2)</summary>
+    /// <summary>Concrete Sony DS4 RawGameController ids owned by ColdPulse-owned virtual DS4 pads,
+    /// used solely to hide that synthetic source from the playing-device list.</summary>
     public static readonly HashSet<string> OwnedVirtualDs4Ids = new();
     private int _ownedSlot = -1;
     private string? _ownedDs4Id;
@@ -140,13 +140,13 @@ public sealed class RemapSession : IDisposable
         _virtual.FeedbackReceived += (large, small) => _source.SetVibration(large / 255f, small / 255f);
         // handshake: attribute a slot that is 360-attachable AND not previously claimed
         var baseline = OutputType == VirtualPadType.Xbox360 ? VirtualX360Slots() : new HashSet<uint>();
-        // F-2: record the exact Sony DS4 id this synthetic virtual pad adds.
+        // Record the exact Sony DS4 id this synthetic virtual pad adds.
         var ds4Baseline = OutputType == VirtualPadType.DualShock4 ? SonyRawIds() : new HashSet<string>();
         _virtual.Connect();
         if (OutputType == VirtualPadType.Xbox360)
         {
             // ~200 ms observation window: Connect() returns before the new XInput slot is
-            // attachable, so a one-shot diff misses it (D-F2).
+            // attachable, so a one-shot diff misses it.
             for (int tries = 0; tries < 10 && _ownedSlot < 0; tries++)
             {
                 var gained = VirtualX360Slots();
@@ -159,7 +159,7 @@ public sealed class RemapSession : IDisposable
         }
         else
         {
-            // Sony id diff: the new pad can take a moment to enumerate — poll up to ~375 ms total (F-2).
+            // Sony id diff: the new pad can take a moment to enumerate — poll up to ~375 ms total.
             for (int tries = 0; tries < 15 && _ownedDs4Id == null; tries++)
             {
                 var added = SonyRawIds();
@@ -204,7 +204,7 @@ public sealed class RemapSession : IDisposable
         // briefly list it as a real pad.
         if (_ownedSlot >= 0) { OwnedVirtualSlots.Remove((uint)_ownedSlot); _ownedSlot = -1; }
         if (_ownedDs4Id != null) { OwnedVirtualDs4Ids.Remove(_ownedDs4Id); _ownedDs4Id = null; }
-        if (_timerRaised)   // F-4: balance the timeBeginPeriod(1) this session requested (CFT-7)
+        if (_timerRaised)   // balance the timeBeginPeriod(1) this session requested
         {
             try { timeEndPeriod(1); } catch { }
             _timerRaised = false;
@@ -221,7 +221,7 @@ public sealed class RemapSession : IDisposable
     [System.Runtime.InteropServices.DllImport("winmm.dll")] private static extern uint timeEndPeriod(uint ms);
 
     /// <summary>Concrete RawGameController ids for Sony (VID 054C) pads — the handshake
-    /// baseline/diff snapshot for the Sony pass (F-2).</summary>
+    /// baseline/diff snapshot for the Sony pass.</summary>
     private static HashSet<string> SonyRawIds()
     {
         var ids = new HashSet<string>();
