@@ -82,10 +82,10 @@ public sealed class ControllerManager : IDisposable
 
             // Hide ColdPulse's own XInput virtual pads. Only OWNED slots — our own virtual pads
             // — any other virtual X360 stays visible as a normal selectable source.
-            bool ownDrain = present && RemapSession.OwnedVirtualSlots.Contains(slot);
+            bool ownedSlot = present && RemapSession.OwnedVirtualSlots.Contains(slot);
             // An owned slot counts as absent, so a session that starts owning an already-listed
             // slot makes it go through the miss debounce and get removed.
-            bool accept = present && !ownDrain;
+            bool accept = present && !ownedSlot;
 
             XInputGamepadSource? added = null, removed = null;
             lock (_lock)
@@ -143,8 +143,8 @@ public sealed class ControllerManager : IDisposable
             // Identity policy: only Sony sources are enumerated here (owned-virtual excluded);
             // Xbox pads come from the XInput poll.
             if (r.HardwareVendorId != 0x054C) return;
-            var vd = r.NonRoamableId;
-            if (vd != null && RemapSession.OwnedVirtualDs4Ids.Contains(vd)) return;
+            var id = r.NonRoamableId;
+            if (id != null && RemapSession.OwnedVirtualDs4Ids.Contains(id)) return;
             // Controllers with fewer than 4 buttons are not offered as pads.
             if (r.ButtonCount < 4) return;
             // Reuse a live full-HID PlayStation session for this id, else open one or fall back to WGI.
@@ -219,8 +219,8 @@ public sealed class ControllerManager : IDisposable
             // Iterates a copy because entries are removed inside the loop.
             foreach (var kv in _raws.ToList())
             {
-                var vd = kv.Key.NonRoamableId;
-                if (vd != null && RemapSession.OwnedVirtualDs4Ids.Contains(vd))
+                var id = kv.Key.NonRoamableId;
+                if (id != null && RemapSession.OwnedVirtualDs4Ids.Contains(id))
                 {
                     // A full-HID session is dropped from the list too and closed below, so it
                     // neither stays open nor raises Removed again when it disconnects.

@@ -1,6 +1,6 @@
 /*
  * Exposes the licensing library's current state to the Licence tab as bindable text, colours and
- * flags, reading everything live through S rather than caching it. Three commands run activation,
+ * flags, reading everything live through State rather than caching it. Three commands run activation,
  * a recheck or the buy link. Activation and recheck share the _busy flag, which also feeds their
  * CanExecute checks. Changes raised by the library are posted onto the UI dispatcher and announced
  * through RaiseAll, which RefreshLanguage also calls after a language switch.
@@ -51,20 +51,20 @@ public sealed class LicenseViewModel : INotifyPropertyChanged
     /// Every property reads the library's state at call time, so raising change notifications is
     /// enough to show new values.
     /// </summary>
-    private static LicenseState S => AlteTixLicense.Current;
+    private static LicenseState State => AlteTixLicense.Current;
 
     // Status block.
 
     public string StatusText =>
-        string.IsNullOrWhiteSpace(S.Title) ? S.Status.ToString() : S.Title;
+        string.IsNullOrWhiteSpace(State.Title) ? State.Status.ToString() : State.Title;
 
-    public string MessageText => S.Message;
+    public string MessageText => State.Message;
 
     /// <summary>
     /// Green means licensed, amber means trial and blue covers the undecided states. Every other
     /// status, including an expired trial, is red.
     /// </summary>
-    public string StatusColor => S.Status switch
+    public string StatusColor => State.Status switch
     {
         LicenseStatus.Licensed => "#4EC77B",
         LicenseStatus.Trial => "#E6B450",
@@ -76,16 +76,16 @@ public sealed class LicenseViewModel : INotifyPropertyChanged
     /// A licence with no expiry shows as lifetime. For non-licensed, non-trial statuses the licence
     /// word appears only when a licence id exists; otherwise a dash is shown.
     /// </summary>
-    public string TypeText => S.Status switch
+    public string TypeText => State.Status switch
     {
-        LicenseStatus.Licensed => S.ExpiresUtc is null ? Loc.T("Lic_Lifetime") : Loc.T("Lic_Licence"),
+        LicenseStatus.Licensed => State.ExpiresUtc is null ? Loc.T("Lic_Lifetime") : Loc.T("Lic_Licence"),
         LicenseStatus.Trial or LicenseStatus.TrialEnded => Loc.T("Lic_Trial"),
-        _ => S.LicenceId > 0 ? Loc.T("Lic_Licence") : "—",
+        _ => State.LicenceId > 0 ? Loc.T("Lic_Licence") : "—",
     };
 
-    public string KeyText => string.IsNullOrWhiteSpace(S.KeyMasked) ? "—" : S.KeyMasked!;
+    public string KeyText => string.IsNullOrWhiteSpace(State.KeyMasked) ? "—" : State.KeyMasked!;
 
-    public string RegisteredToText => string.IsNullOrWhiteSpace(S.EmailMasked) ? "—" : S.EmailMasked!;
+    public string RegisteredToText => string.IsNullOrWhiteSpace(State.EmailMasked) ? "—" : State.EmailMasked!;
 
     public string ValidUntilText
     {
@@ -94,13 +94,13 @@ public sealed class LicenseViewModel : INotifyPropertyChanged
             // A licence shows its expiry date without the time, or the never text. A trial shows
             // its end date with the time, followed by the days left from Loc.Days, or by the ended
             // text once it has expired.
-            if (S.Status is LicenseStatus.Licensed)
-                return S.ExpiresUtc is DateTime t ? Loc.Date(t.ToLocalTime(), false) : Loc.T("Lic_Never");
+            if (State.Status is LicenseStatus.Licensed)
+                return State.ExpiresUtc is DateTime t ? Loc.Date(t.ToLocalTime(), false) : Loc.T("Lic_Never");
 
-            if (S.Status is LicenseStatus.Trial or LicenseStatus.TrialEnded
-                && S.TrialEndsUtc is DateTime e)
-                return Loc.Date(e.ToLocalTime(), true) + (S.Status == LicenseStatus.Trial
-                    ? Loc.F("Lic_DaysLeft", Loc.Days(S.TrialDaysLeft))
+            if (State.Status is LicenseStatus.Trial or LicenseStatus.TrialEnded
+                && State.TrialEndsUtc is DateTime e)
+                return Loc.Date(e.ToLocalTime(), true) + (State.Status == LicenseStatus.Trial
+                    ? Loc.F("Lic_DaysLeft", Loc.Days(State.TrialDaysLeft))
                     : Loc.T("Lic_Ended"));
 
             return "—";
@@ -110,13 +110,13 @@ public sealed class LicenseViewModel : INotifyPropertyChanged
     /// <summary>
     /// A negative MovesLeft is shown as a dash instead of a count.
     /// </summary>
-    public string MovesText => S.MovesLeft < 0 ? "—" : Loc.F("Lic_MovesLeft", S.MovesLeft);
+    public string MovesText => State.MovesLeft < 0 ? "—" : Loc.F("Lic_MovesLeft", State.MovesLeft);
 
     public string PcText => DeviceId.Short;
 
-    public string LastCheckText => S.LastCheckUtc is DateTime t ? Loc.Date(t.ToLocalTime(), true) : "—";
+    public string LastCheckText => State.LastCheckUtc is DateTime t ? Loc.Date(t.ToLocalTime(), true) : "—";
 
-    public bool IsLicensed => S.Status == LicenseStatus.Licensed;
+    public bool IsLicensed => State.Status == LicenseStatus.Licensed;
 
     public bool ShowKeyEntry => !IsLicensed;
 
@@ -180,9 +180,9 @@ public sealed class LicenseViewModel : INotifyPropertyChanged
         {
             // The result is judged only by whether the last-check time moved. An unchanged time is
             // reported as offline in amber.
-            DateTime? before = S.LastCheckUtc;
+            DateTime? before = State.LastCheckUtc;
             await AlteTixLicense.RefreshAsync();
-            bool changed = S.LastCheckUtc != before;
+            bool changed = State.LastCheckUtc != before;
             FeedbackColor = changed ? "#7DFFB2" : "#E6B450";
             Feedback = Loc.T(changed ? "Lic_UpToDate" : "Lic_Offline");
             RaiseAll();
@@ -192,7 +192,7 @@ public sealed class LicenseViewModel : INotifyPropertyChanged
 
     private void OpenBuy()
     {
-        string url = string.IsNullOrWhiteSpace(S.BuyUrl) ? FallbackBuyUrl : S.BuyUrl;
+        string url = string.IsNullOrWhiteSpace(State.BuyUrl) ? FallbackBuyUrl : State.BuyUrl;
         try
         {
             Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
