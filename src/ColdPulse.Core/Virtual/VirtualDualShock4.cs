@@ -1,4 +1,5 @@
 using ColdPulse.Core.Input;
+using ColdPulse.Core.Mapping;
 using Nefarius.ViGEm.Client;
 using Nefarius.ViGEm.Client.Targets;
 using Nefarius.ViGEm.Client.Targets.DualShock4;
@@ -55,8 +56,8 @@ public sealed class VirtualDualShock4 : IVirtualPad, IDisposable
         _pad.SetButtonState(DualShock4Button.ThumbRight, s.RightThumb);
         // Digital trigger bits turn on above 30 of 255, e.g. 31 presses and 30 does not; the
         // slider carries the full value.
-        _pad.SetButtonState(DualShock4Button.TriggerLeft, s.LeftTrigger > 30);
-        _pad.SetButtonState(DualShock4Button.TriggerRight, s.RightTrigger > 30);
+        _pad.SetButtonState(DualShock4Button.TriggerLeft, s.LeftTrigger > PadElements.TriggerThreshold);
+        _pad.SetButtonState(DualShock4Button.TriggerRight, s.RightTrigger > PadElements.TriggerThreshold);
         // sliders: full 0..255 range, same as source
         _pad.SetSliderValue(DualShock4Slider.LeftTrigger, s.LeftTrigger);
         _pad.SetSliderValue(DualShock4Slider.RightTrigger, s.RightTrigger);
@@ -97,5 +98,4 @@ public sealed class VirtualDualShock4 : IVirtualPad, IDisposable
     /// Disconnect can throw if the bus is already gone; dispose must not fail during shutdown.
     /// </summary>
     public void Dispose() { try { Disconnect(); } catch { } }
-    void IVirtualPad.Feed(in GamepadState state) => Feed(in state);
 }
