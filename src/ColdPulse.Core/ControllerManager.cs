@@ -152,8 +152,7 @@ public sealed class ControllerManager : IDisposable
             // Maps this raw controller onto the existing session without raising Added again,
             // since that source is already listed.
             if (hs != null) { _raws[r] = hs; return; }
-            var hid = OpenHid(r);
-            added = hid ?? WgiFallback(r);
+            added = OpenHid(r) ?? WgiFallback(r);
             // Stored before Added fires so a later OnRawRemoved for this controller finds it.
             _raws[r] = added;
         }

@@ -14,7 +14,7 @@ namespace ColdPulse.Core;
 /// </summary>
 public sealed class PassthroughEngine : IDisposable
 {
-    private Nefarius.ViGEm.Client.ViGEmClient? _client;
+    private ViGEmClient? _client;
     private IVirtualPad? _virtual;
     private XInputReader? _source;
     /// <summary>

@@ -56,7 +56,7 @@ namespace ColdPulse.Core.Input
                 nint p = GetProcAddress(h, 108);
                 if (p == nint.Zero)
                     return null;
-                return System.Runtime.InteropServices.Marshal.GetDelegateForFunctionPointer<GetCapsExDelegate>(p);
+                return Marshal.GetDelegateForFunctionPointer<GetCapsExDelegate>(p);
             }
             catch { return null; }
         }

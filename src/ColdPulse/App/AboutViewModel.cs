@@ -28,7 +28,7 @@ public sealed class AboutViewModel : INotifyPropertyChanged
         && !string.IsNullOrWhiteSpace(_update.DownloadUrl);
 
     // --- Static info -------------------------------------------------------
-    public string AppName => AlteTix.Licensing.AlteTixLicense.Config.AppName;
+    public string AppName => AlteTixLicense.Config.AppName;
     public string VersionText => Loc.F("Ab_Version", App.AppVersion);
     public string BuildDateText
     {
@@ -96,8 +96,7 @@ public sealed class AboutViewModel : INotifyPropertyChanged
         IsBusy = true;
         try
         {
-            UpdateInfo info = await UpdateService.CheckAsync();
-            _update = info;
+            _update = await UpdateService.CheckAsync();
             _downloadStatus = null;
             foreach (string p in new[] { nameof(UpdateStatusText), nameof(UpdateStatusColor),
                                           nameof(UpdateAvailable), nameof(UpdateNotes) }) OnChanged(p);

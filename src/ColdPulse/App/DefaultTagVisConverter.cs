@@ -10,7 +10,7 @@ using System.Windows.Data;
 namespace ColdPulse.App;
 
 /// <summary>Visible only when the value is the "default" tag.</summary>
-public sealed class DefaultTagVisConverter : System.Windows.Data.IValueConverter
+public sealed class DefaultTagVisConverter : IValueConverter
 {
     /// <summary>
     /// The match ignores case, and a null or non-string value yields Collapsed.
@@ -22,7 +22,7 @@ public sealed class DefaultTagVisConverter : System.Windows.Data.IValueConverter
         => throw new NotSupportedException();
 }
 
-public sealed class InverseBoolToVisConverter : System.Windows.Data.IValueConverter
+public sealed class InverseBoolToVisConverter : IValueConverter
 {
     /// <summary>
     /// Only a boxed false shows the element; true, null or any non-bool value collapses it.
