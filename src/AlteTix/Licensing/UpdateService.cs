@@ -5,18 +5,18 @@ using System.Text.Json.Serialization;
 
 namespace AlteTix.Licensing;
 
-/// <summary>Описание доступного обновления.</summary>
+/// <summary>Describes an available update.</summary>
 public sealed record UpdateInfo(bool Available, string LatestVersion, string Notes, string DownloadUrl,
                                 bool Mandatory, string MessageEn, string MessageAr)
 {
     public string Message => AlteTixLicense.Config.Language == "ar" ? MessageAr : MessageEn;
 }
 
-/// <summary>Спрашивает сервер про свежую версию и может скачать + запустить её установщик.</summary>
+/// <summary>Asks the server for a newer version and can download and run its installer.</summary>
 public static class UpdateService
 {
-    /// <summary>Спросить у сервера, есть ли версия новее, чем текущая установленная.
-    /// Подпись обязательна: без неё сервер мог бы соврать и заставить установить произвольный файл.</summary>
+    /// <summary>Asks the server whether there is a version newer than the one installed.
+    /// The signature is required: without it a server could lie and have any file installed.</summary>
     public static async Task<UpdateInfo> CheckAsync(CancellationToken ct = default)
     {
         LicenseConfig cfg = AlteTixLicense.Config;
@@ -49,7 +49,7 @@ public static class UpdateService
     private static UpdateInfo None(string en, string ar)
         => new(false, AlteTixLicense.Config.AppVersion, "", "", false, en, ar);
 
-    /// <summary>Скачать установщик обновления и запустить его.</summary>
+    /// <summary>Downloads the update's installer and runs it.</summary>
     public static async Task<(bool Ok, string Message)> DownloadAndRunAsync(
         string url, IProgress<double>? progress = null, CancellationToken ct = default)
     {

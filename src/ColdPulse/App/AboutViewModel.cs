@@ -106,7 +106,7 @@ public sealed class AboutViewModel : INotifyPropertyChanged
         finally { IsBusy = false; }
     }
 
-    /// <summary>التحديث والتثبيت: ينزل مثبت الإصدار الجديد ويشغّله، ثم يغلق اللّوحة بالكامل.</summary>
+    /// <summary>Update and install: downloads the new version's installer, runs it, then closes the app completely.</summary>
     private async Task UpdateNowAsync()
     {
         if (_busy || _update?.DownloadUrl is not { Length: > 0 } url) return;
