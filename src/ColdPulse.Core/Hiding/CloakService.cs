@@ -87,7 +87,7 @@ namespace ColdPulse.Core.Hiding
             if (!IsInstalled || vid == 0)
                 return HideSupport.Unknown;
 
-            string key = $"{vid:X4}:{pid:X4}".ToUpperInvariant();
+            string key = LegacyXusb.Key(vid, pid);
 
             try
             {
@@ -99,7 +99,7 @@ namespace ColdPulse.Core.Hiding
                 foreach (PhysicalDevice d in EnumeratePhysicalGamepads())
                 {
                     if (DeviceTree.TryParseVidPid(d.InstanceId, out ushort dv, out ushort dp))
-                        active.Add($"{dv:X4}:{dp:X4}");
+                        active.Add(LegacyXusb.Key(dv, dp));
                 }
 
                 if (legacy)
